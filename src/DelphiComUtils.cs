@@ -1,10 +1,4 @@
 using System;
-using Microsoft.SqlServer.Management.Common;
-using Microsoft.SqlServer.Management.Sdk.Sfc;
-using Microsoft.SqlServer.Management.Smo;
-using Microsoft.SqlServer.Management.Smo.Mail;
-using Microsoft.SqlServer.Management.Smo.Wmi;
-using Microsoft.SqlServer.Management.Smo.RegisteredServers;
 
 
 namespace SmoCOM

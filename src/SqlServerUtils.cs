@@ -27,7 +27,7 @@ namespace SmoCOM
         /// </summary>
         public bool ConnectDB(string serverName, string loginParam, string passwordParam)
         {
-            return PluginLoader.Plugin().ConnectDB(serverName, loginParam, passwordParam);
+            return PluginLoader.Plugin().ConnectDB(serverName, DelphiComUtils.DecodeStringParam(loginParam), DelphiComUtils.DecodeStringParam(passwordParam));
         }
 
         public string VersionString()
