@@ -1,5 +1,4 @@
 using System;
-using SmoCOM;
 using Xunit;
 
 namespace SmoCOM.Tests
