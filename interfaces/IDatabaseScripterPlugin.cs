@@ -19,6 +19,7 @@ namespace Calsavio.SqlMatcher.Interfaces
         string GetConnectionExceptionText();
         string GetConnectionInnerExceptionText();
         string GetVersionString();
+        void GetDatabaseList();
         int GetDatabaseListCount();
         string GetDatabaseListItem(int index);
 

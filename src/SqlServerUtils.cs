@@ -37,7 +37,7 @@ namespace SmoCOM
 
         public void GetDatabaseList()
         {
-            PluginLoader.Plugin().ClearErrorMessage();
+            PluginLoader.Plugin().GetDatabaseList();
         }
 
         public int DatabaseListCount()

@@ -120,10 +120,14 @@ namespace SMP_Smo
             return _server.Information.VersionString;
         }
 
-        public int GetDatabaseListCount()
+        public void GetDatabaseList()
         {
             _server.Databases.Refresh();
             _databaseNames = _server.Databases.Cast<Database>().Select(database => database.Name).ToList();
+        }
+
+        public int GetDatabaseListCount()
+        {
             return _databaseNames.Count;
         }
 

@@ -42,10 +42,10 @@ namespace SmoCOM.Tests
         {
             SqlServerUtils utils = connect();
             Assert.StartsWith("10.0.", utils.VersionString());
+            File.Delete(Path.Combine(root, "INST", "Hr.mdf"));
             utils.GetDatabaseList();
-            Assert.Equal(2, utils.DatabaseListCount());
-            Assert.Equal("Hr", utils.DatabaseListItem(0));
-            Assert.Equal("Shop", utils.DatabaseListItem(1));
+            Assert.Equal("Shop", utils.DatabaseListItem(0));
+            Assert.Equal(1, utils.DatabaseListCount());
             utils.DisconnectDB();
         }
 
@@ -92,6 +92,7 @@ namespace SmoCOM.Tests
             SqlServerUtils utils = connect();
             Assert.True(utils.ScriptFromMDF("INST", databaseFile, scriptFile, "GO", true, true, true, true, true, true, true, true, true, true, false, false));
             Assert.Contains("CREATE TABLE [dbo].[Loose]", File.ReadAllText(scriptFile));
+            utils.GetDatabaseList();
             Assert.Equal(2, utils.DatabaseListCount());
         }
 
