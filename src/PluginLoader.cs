@@ -104,8 +104,7 @@ namespace SmoCOM
             List<ISqlMatcherPlugin> varPlugs = new List<ISqlMatcherPlugin>();
             foreach (double key in plugs.Keys)
             {
-                double sequenceValue = key;
-                ISqlMatcherPlugin plugin = plugs[sequenceValue];
+                ISqlMatcherPlugin plugin = plugs[key];
                 varPlugs.Insert(0, plugin);
             }
             return varPlugs;
