@@ -147,7 +147,7 @@ namespace SmoCOM
         /// </summary>
         private string getPluginListForDebugInfo()
         {
-            System.Collections.Generic.List<Calsavio.SqlMatcher.Interfaces.ISqlMatcherPlugin> plugs = PluginLoader.GetPluginList();
+            System.Collections.Generic.List<ISqlMatcherPlugin> plugs = PluginLoader.GetPluginList();
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             bool firstParam = true;
             foreach (ISqlMatcherPlugin plugin in plugs)
